@@ -62,7 +62,7 @@ namespace TuneUpUpdateDownloader
             // cancelled and it is still open.
             if (result != EKillResult.NotRunning)
             {
-                MarkVMPAsClosedOk();
+                MarkWMPAsClosedOk();
             }
 
             return result;
@@ -72,7 +72,7 @@ namespace TuneUpUpdateDownloader
         // broken on the next load because it was closed forcibly.  This
         // bit of nonsense stops it from being fucking stupid.
         //
-        private static void MarkVMPAsClosedOk()
+        private static void MarkWMPAsClosedOk()
         {
             try
             {
