@@ -106,7 +106,7 @@ namespace TuneUpUpdateDownloader
 
             while (appIsRunning)
             {
-                DoKillit(name);
+                DoKillIt(name);
 
                 appIsRunning = IsItRunning(name);
 
@@ -173,7 +173,7 @@ namespace TuneUpUpdateDownloader
             return false;
         }
 
-        private static void DoKillit(string name)
+        private static void DoKillIt(string name)
         {
             try
             {
