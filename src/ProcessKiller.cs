@@ -76,10 +76,9 @@ namespace TuneUpUpdateDownloader
         {
             try
             {
-                RegistryKey o = Registry.CurrentUser;
                 // The false argument means a missing key is not an error, so this is harmless when
                 // the player never wrote one.
-                o.DeleteSubKeyTree("SOFTWARE\\Microsoft\\MediaPlayer\\Health", false);
+                Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\Microsoft\\MediaPlayer\\Health", false);
             }
             catch (Exception ex)
             {
@@ -89,9 +88,7 @@ namespace TuneUpUpdateDownloader
 
         private static EKillResult KillIt(string name, string friendlierName)
         {
-            bool appIsRunning;
-
-            appIsRunning = IsItRunning(name);
+            bool appIsRunning = IsItRunning(name);
 
             if (!appIsRunning)
             {
