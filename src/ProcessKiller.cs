@@ -158,7 +158,7 @@ namespace TuneUpUpdateDownloader
                 foreach (Process p in processesByName)
                 {
                     return true;
-               }
+                }
             }
             catch
             {

@@ -48,7 +48,7 @@ namespace TuneUpUpdateDownloader
                     {
                         return 1;
                     }
-               }
+                }
                 else
                 {
                     //
